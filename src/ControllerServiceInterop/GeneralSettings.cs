@@ -1,0 +1,55 @@
+using System;
+using std;
+using ControllerSettings;
+using NativeAgentFramework;
+using AgentFramework;
+using IntegratorFraim;
+using System.Runtime.ExceptionServices;
+using HttpComm;
+
+namespace ControllerServiceInterop
+{
+    public partial class GeneralSettings : IDisposable
+    {
+        unsafe ControllerSettings.GeneralSettings* generalSettings;
+        string tenantID;
+        string ID;
+
+        #region Dispose
+        /// <summary>
+        /// Dispose writes pending values back to native settings instead of freeing them, on both
+        /// the explicit and the finalizer path.
+        /// </summary>
+        void DisposeManaged()
+        {
+            UpdateNativeSettings();
+        }
+
+        /// <summary>
+        /// Support for IDisposable
+        /// </summary>
+        /// <param name="disposing"></param>
+        [HandleProcessCorruptedStateExceptions]
+        protected virtual void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                UpdateNativeSettings();
+            }
+            else
+            {
+                UpdateNativeSettings();
+            }
+        }
+
+        /// <summary>
+        /// IDisposable
+        /// </summary>
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+        #endregion
+    }
+}
