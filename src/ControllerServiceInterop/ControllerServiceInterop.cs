@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 using std;
@@ -104,6 +105,24 @@ namespace ControllerServiceInterop
         Monthly1 = 3,
         Monthly2 = 4
     }
+
+    /// <summary>
+    /// Kind of a scan area definition.
+    /// </summary>
+    public enum AreaType
+    {
+        FQDN,
+        Workgroup,
+        LDAP,
+        IPRange,
+        NetworkTable
+    }
+
+    public enum AreaAction
+    {
+        IncludeRange,
+        ExcludeRange
+    }
     #endregion
 
     #region Delegates
@@ -127,6 +146,12 @@ namespace ControllerServiceInterop
     /// </summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void OnLocalDiscoveryFinishedEvent(IntPtr devices, int size, NativeAgentFramework._ControllerErrorCode.Enum errorCode, int systemErrorCode, global::Discovery.DiscoveryResultDetail detail);
+
+    /// <summary>
+    /// Managed form of the discovery callback: exception is null on success.
+    /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+    public delegate void OnDiscoveryFinished(ComputerInfo[] devices, int size, DiscoveryException exception, DiscoveryResultDetail detail);
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate void OnLocalRequestEvent(IntPtr request, IntPtr parameter);
@@ -268,6 +293,10 @@ namespace ControllerServiceInterop
         /// Any applies no filter.
         /// </summary>
         string GetAddressString(ConfigurationType type, AddressClass clazz);
+        /// <summary>
+        /// One tuple for each configured address of the type that is of the class: the address, its
+        /// class (IPv4, IPv6 or FQDN), the type's port, and the http URL made of the two.
+        /// </summary>
         List<Tuple<string, string, int, string>> GetAddresses(ConfigurationType type, AddressClass addressClass);
     }
 
@@ -298,7 +327,128 @@ namespace ControllerServiceInterop
     }
     #endregion
 
+    #region Classes
+    public class AreaDefinition
+    {
+        public AreaType type;
+        public AreaAction action;
+        public string param;
+    }
+
+    public class Agent
+    {
+        /// <summary>
+        /// The URI by which deployments are matched to their callbacks.
+        /// </summary>
+        public string uri;
+        public string computerName;
+    }
+
+    public class ProxyServer
+    {
+        public List<string> addresses = new List<string>();
+        public int port;
+    }
+
+    public class IntegratorComm
+    {
+        public string address;
+        public int port;
+    }
+
+    /// <summary>
+    /// The addresses at which agents reach the controller.
+    /// </summary>
+    public class AgentComm
+    {
+        public List<string> addresses = new List<string>();
+        public int port;
+    }
+
+    public class AgentVersion { }
+    public class AgentsServerProxy { }
+    public class AgentsUpdateScheduleSettings { }
+    public class CurrentSettingsEntry { }
+    public class DeploymentSettings { }
+
+    internal class AgentsImpl
+    {
+        unsafe internal static Agent AgentFromNative(ControllerSettings.Agent* val)
+        {
+            Agent agent = new Agent();
+            agent.uri = global::Native.Interop.agentGetURI(&val->info);
+            agent.computerName = new string(val->info.computerName.c_str());
+            return agent;
+        }
+    }
+    #endregion
+
     #region Schedules
+    public class Schedule
+    {
+    }
+
+    internal class ScheduleInfoImpl : ScheduleInfo
+    {
+        public ScheduleType scheduleType { get; set; }
+        public Schedule schedule { get; set; }
+        public string autoSchedule { get; set; }
+        public DateTime scheduleStart { get; set; }
+        public DateTime lastSchedule { get; set; }
+
+        /// <summary>
+        /// The first run after lastSchedule, or at or after scheduleStart where it has not run since,
+        /// at scheduleStart's time of day, with the periods counted from scheduleStart.
+        /// </summary>
+        public DateTime CalculateNextScheduleTime()
+        {
+            for (int k = 0; ; k++)
+            {
+                DateTime next = ScheduleTime(k);
+                if (next >= scheduleStart && next > lastSchedule)
+                {
+                    return next;
+                }
+            }
+        }
+
+        /// <summary>
+        /// The k-th period's run; in the first period it may fall before scheduleStart.
+        /// </summary>
+        DateTime ScheduleTime(int k)
+        {
+            DateTime month = scheduleStart.AddDays(1 - scheduleStart.Day);
+            switch (scheduleType)
+            {
+                case ScheduleType.Hourly:
+                    return scheduleStart.AddHours(k * ((HourlySchedule)schedule).hours);
+                case ScheduleType.Daily:
+                    return scheduleStart.AddDays(k * ((DailySchedule)schedule).days);
+                case ScheduleType.Weekly:
+                    WeeklySchedule weekly = (WeeklySchedule)schedule;
+                    return scheduleStart.AddDays((weekly.weekDay - (int)scheduleStart.DayOfWeek + 7) % 7 + 7 * k * weekly.weeksRecurrence);
+                case ScheduleType.Monthly1:
+                    MonthlySchedule1 monthly1 = (MonthlySchedule1)schedule;
+                    month = month.AddMonths(k * monthly1.everyMonth);
+                    return month.AddDays(Math.Min(monthly1.day, DateTime.DaysInMonth(month.Year, month.Month)) - 1);
+                case ScheduleType.Monthly2:
+                    MonthlySchedule2 monthly2 = (MonthlySchedule2)schedule;
+                    month = month.AddMonths(k * monthly2.everyMonth);
+                    return month.AddDays((monthly2.weekDay - (int)month.DayOfWeek + 7) % 7 + 7 * (monthly2.weeksNumber - 1));
+                default:
+                    throw new Exception("Invalid ScheduleType");
+            }
+        }
+
+        public bool op_Equality(ScheduleInfo second)
+        {
+            return scheduleType == second.scheduleType && autoSchedule == second.autoSchedule &&
+                scheduleStart == second.scheduleStart && lastSchedule == second.lastSchedule &&
+                schedule.GetType() == second.schedule.GetType() &&
+                schedule.GetType().GetFields().All(field => field.GetValue(schedule).Equals(field.GetValue(second.schedule)));
+        }
+    }
+
     public class HourlySchedule : Schedule
     {
         public int hours;

@@ -38,8 +38,7 @@ namespace ControllerServiceInterop
         DeploymentCompleteLocalEvent onDeploymentCompleteLocal;
         GCHandle gch;
         /// <summary>
-        /// Maps agent URI to a one-shot callback, which is removed after it fires; callbacks for
-        /// unknown URIs are ignored.
+        /// Maps agent URI to a one-shot callback, which is removed after it fires.
         /// </summary>
         Dictionary<string, DeploymentComputerCallback> callbacks;
 
@@ -47,6 +46,53 @@ namespace ControllerServiceInterop
         global::std.wstring* computerName;
         global::std.wstring* user;
         global::std.wstring* password;
+
+        unsafe public DeploymentComputer(OnDeploymentComplete onDeploymentComplete)
+        {
+            this.onDeploymentComplete = onDeploymentComplete;
+            onDeploymentCompleteLocal = new DeploymentCompleteLocalEvent(OnDeploymentCompleteLocal);
+            gch = GCHandle.Alloc(onDeploymentCompleteLocal);
+            callbacks = new Dictionary<string, DeploymentComputerCallback>();
+            deploymentComputer = Interop.CreateDeploymentComputer(Marshal.GetFunctionPointerForDelegate(onDeploymentCompleteLocal));
+        }
+
+        /// <summary>
+        /// Installs an agent; the completion reaches the OnDeploymentComplete given to the constructor.
+        /// </summary>
+        public void Install(DeploymentComputerInfo deploymentComputerInfo)
+        {
+            Deploy(DeploymentType.Install, deploymentComputerInfo, null, null);
+        }
+
+        /// <summary>
+        /// Updates the agent; the completion reaches onUpdateComplete once, or the OnDeploymentComplete
+        /// given to the constructor where it is null.
+        /// </summary>
+        public void Update(Agent agent, string user, string password, OnDeploymentComplete onUpdateComplete)
+        {
+            Deploy(DeploymentType.Update, new DeploymentComputerInfo { computerName = agent.computerName, user = user, password = password }, agent.uri, onUpdateComplete);
+        }
+
+        /// <summary>
+        /// Uninstalls the agent; the completion is routed as for Update.
+        /// </summary>
+        public void Uninstall(Agent agent, string user, string password, OnDeploymentComplete onUninstallComplete)
+        {
+            Deploy(DeploymentType.Uninstall, new DeploymentComputerInfo { computerName = agent.computerName, user = user, password = password }, agent.uri, onUninstallComplete);
+        }
+
+        unsafe void Deploy(DeploymentType deploymentType, DeploymentComputerInfo deploymentComputerInfo, string uri, OnDeploymentComplete callback)
+        {
+            if (callback != null)
+            {
+                DeploymentComputerCallback deploymentComputerCallback = new DeploymentComputerCallback();
+                deploymentComputerCallback.onDeploymentComplete = callback;
+                deploymentComputerCallback.gch = GCHandle.Alloc(callback);
+                callbacks[uri] = deploymentComputerCallback;
+            }
+            global::Deployment.DeploymentComputerInfo s;
+            deploymentComputer->Deploy((int)deploymentType, DeploymentComputerInfoToNative(&s, deploymentComputerInfo));
+        }
 
         #region Dispose
         bool disposed;
@@ -130,21 +176,18 @@ namespace ControllerServiceInterop
             ControllerSettings.Agent* pAgent = (ControllerSettings.Agent*)agent;
             // The URI is the key that matches this completion to the callback registered for it.
             string uri = global::Native.Interop.agentGetURI(&pAgent->info);
+            Agent ag = AgentsImpl.AgentFromNative(pAgent);
             if (callbacks.ContainsKey(uri))
             {
-                Agent ag = AgentsImpl.AgentFromNative(pAgent);
-                if (callbacks.ContainsKey(uri))
-                {
-                    callbacks[uri].onDeploymentComplete(deploymentType, ag, (ControllerErrorCode)errorCode, systemErrorCode);
+                callbacks[uri].onDeploymentComplete(deploymentType, ag, (ControllerErrorCode)errorCode, systemErrorCode);
 
-                    // Clean up
-                    callbacks[uri].gch.Free();
-                    callbacks.Remove(uri);
-                }
-                else
-                {
-                    onDeploymentComplete(deploymentType, ag, (ControllerErrorCode)errorCode, systemErrorCode);
-                }
+                // Clean up
+                callbacks[uri].gch.Free();
+                callbacks.Remove(uri);
+            }
+            else
+            {
+                onDeploymentComplete(deploymentType, ag, (ControllerErrorCode)errorCode, systemErrorCode);
             }
         }
 

@@ -41,6 +41,24 @@ namespace ControllerServiceInterop
         global::std.wstring* user;
         global::std.wstring* password;
 
+        unsafe public ComputerDiscovery(OnDiscoveryFinished onDiscoveryFinished)
+        {
+            this.onDiscoveryFinished = onDiscoveryFinished;
+            OnLocalDiscoveryFinishedEvent onLocalDiscoveryFinished = new OnLocalDiscoveryFinishedEvent(OnLocalDiscoveryFinished);
+            gch = GCHandle.Alloc(onLocalDiscoveryFinished);
+            computerDiscovery = Interop.CreateComputerDiscovery(Marshal.GetFunctionPointerForDelegate(onLocalDiscoveryFinished));
+        }
+
+        /// <summary>
+        /// Discovers the computers of the saved scan area with the given credentials; the result
+        /// reaches the OnDiscoveryFinished given to the constructor.
+        /// </summary>
+        unsafe public void Discover(DiscoveryInfo discoveryInfo)
+        {
+            Discovery.DiscoveryInfo s;
+            computerDiscovery->Discover(DiscoveryInfoToNative(&s, discoveryInfo));
+        }
+
         #region Dispose
         bool disposed;
 
@@ -86,6 +104,18 @@ namespace ControllerServiceInterop
                 nci++;
             }
             return devices;
+        }
+
+        unsafe ComputerInfo FromNativeComputerInfo(Discovery.ComputerInfo* nci)
+        {
+            ComputerInfo computerInfo = new ComputerInfo();
+            computerInfo.type = nci->type;
+            computerInfo.operatingSystem = new string(nci->operatingSystem.c_str());
+            computerInfo.name = new string(nci->name.c_str());
+            computerInfo.servicePack = new string(nci->servicePack.c_str());
+            computerInfo.osVersion = new string(nci->osVersion.c_str());
+            computerInfo.lastLogon = nci->lastLogon;
+            return computerInfo;
         }
 
         /// <summary>

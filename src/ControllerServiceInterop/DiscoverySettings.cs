@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ControllerSettings;
 using System.Net.NetworkInformation;
 using std;
@@ -16,6 +17,60 @@ namespace ControllerServiceInterop
 
         unsafe ControllerSettings.DiscoverySettings* discoverySettings;
         ScheduleInfo scheduleInfo;
+
+        unsafe public DiscoverySettingsImpl()
+        {
+            discoverySettings = Interop.CreateDiscoverySettings();
+        }
+
+        unsafe void Cleanup()
+        {
+            if (discoverySettings != null)
+            {
+                Interop.Destroy(discoverySettings);
+                discoverySettings = null;
+            }
+        }
+
+        unsafe public List<AreaDefinition> GetScanArea()
+        {
+            List<AreaDefinition> areaDefinitions = new List<AreaDefinition>();
+            for (int i = 0; i < discoverySettings->scanAreaSize; i++)
+            {
+                areaDefinitions.Add(AreaDefinitionFromNative(&discoverySettings->scanArea[i]));
+            }
+            return areaDefinitions;
+        }
+
+        unsafe public void SetScanArea(List<AreaDefinition> areaDefinitions)
+        {
+            discoverySettings->resizeScanArea(areaDefinitions.Count);
+            for (int i = 0; i < areaDefinitions.Count; i++)
+            {
+                AreaDefinitionToNative(&discoverySettings->scanArea[i], areaDefinitions[i]);
+            }
+        }
+
+        unsafe public ScheduleInfo GetDiscoverySchedule()
+        {
+            if (scheduleInfo == null)
+            {
+                scheduleInfo = ScheduleInfoFromNative(&discoverySettings->schedule);
+            }
+            return scheduleInfo;
+        }
+
+        unsafe public void Save()
+        {
+            ScheduleInfoToNative(&discoverySettings->schedule, GetDiscoverySchedule());
+            discoverySettings->Save();
+        }
+
+        unsafe public void Reload()
+        {
+            discoverySettings->Reload();
+            scheduleInfo = null;
+        }
 
         #region Conversion from/to native types
         /// <summary>
@@ -86,6 +141,25 @@ namespace ControllerServiceInterop
             }
         }
 
+        ScheduleType ScheduleTypeFromNative(ControllerSettings.ScheduleType val)
+        {
+            switch (val)
+            {
+                case ControllerSettings.ScheduleType.stHourly:
+                    return ScheduleType.Hourly;
+                case ControllerSettings.ScheduleType.stDaily:
+                    return ScheduleType.Daily;
+                case ControllerSettings.ScheduleType.stWeekly:
+                    return ScheduleType.Weekly;
+                case ControllerSettings.ScheduleType.stMonthly1:
+                    return ScheduleType.Monthly1;
+                case ControllerSettings.ScheduleType.stMonthly2:
+                    return ScheduleType.Monthly2;
+                default:
+                    throw new Exception("Invalid ScheduleType");
+            }
+        }
+
         ControllerSettings.ScheduleType ScheduleTypeToNative(ScheduleType val)
         {
             switch (val)
@@ -147,6 +221,84 @@ namespace ControllerServiceInterop
             // after return.
             areaDefinition.param = new string(val->param.c_str());
             return areaDefinition;
+        }
+
+        unsafe ControllerSettings.AreaDefinition* AreaDefinitionToNative(ControllerSettings.AreaDefinition* s, AreaDefinition val)
+        {
+            s->type = AreaTypeToNative(val.type);
+            s->action = AreaActionToNative(val.action);
+            s->param.assign(val.param);
+            return s;
+        }
+
+        /// <summary>
+        /// Reads the member of the native union that the schedule type names.
+        /// </summary>
+        unsafe Schedule ScheduleFromNative(ControllerSettings.ScheduleType type, ControllerSettings.Schedule* val)
+        {
+            switch (type)
+            {
+                case ControllerSettings.ScheduleType.stHourly:
+                    return new HourlySchedule { hours = val->hourly.hours };
+                case ControllerSettings.ScheduleType.stDaily:
+                    return new DailySchedule { days = val->daily.days };
+                case ControllerSettings.ScheduleType.stWeekly:
+                    return new WeeklySchedule { weeksRecurrence = val->weekly.weeksRecurrence, weekDay = val->weekly.weekDay };
+                case ControllerSettings.ScheduleType.stMonthly1:
+                    return new MonthlySchedule1 { day = val->monthly1.day, everyMonth = val->monthly1.everyMonth };
+                case ControllerSettings.ScheduleType.stMonthly2:
+                    return new MonthlySchedule2 { weeksNumber = val->monthly2.weeksNumber, weekDay = val->monthly2.weekDay, everyMonth = val->monthly2.everyMonth };
+                default:
+                    throw new Exception("Invalid ScheduleType");
+            }
+        }
+
+        unsafe void ScheduleToNative(ControllerSettings.Schedule* s, Schedule val)
+        {
+            switch (val)
+            {
+                case HourlySchedule hourly:
+                    s->hourly.hours = hourly.hours;
+                    break;
+                case DailySchedule daily:
+                    s->daily.days = daily.days;
+                    break;
+                case WeeklySchedule weekly:
+                    s->weekly.weeksRecurrence = weekly.weeksRecurrence;
+                    s->weekly.weekDay = weekly.weekDay;
+                    break;
+                case MonthlySchedule1 monthly1:
+                    s->monthly1.day = monthly1.day;
+                    s->monthly1.everyMonth = monthly1.everyMonth;
+                    break;
+                case MonthlySchedule2 monthly2:
+                    s->monthly2.weeksNumber = monthly2.weeksNumber;
+                    s->monthly2.weekDay = monthly2.weekDay;
+                    s->monthly2.everyMonth = monthly2.everyMonth;
+                    break;
+                default:
+                    throw new Exception("Invalid Schedule");
+            }
+        }
+
+        unsafe ScheduleInfo ScheduleInfoFromNative(ControllerSettings.ScheduleInfo* val)
+        {
+            ScheduleInfoImpl scheduleInfo = new ScheduleInfoImpl();
+            scheduleInfo.scheduleType = ScheduleTypeFromNative(val->scheduleType);
+            scheduleInfo.schedule = ScheduleFromNative(val->scheduleType, &val->schedule);
+            scheduleInfo.autoSchedule = new string(val->autoSchedule.c_str());
+            scheduleInfo.scheduleStart = new DateTime(val->scheduleStart);
+            scheduleInfo.lastSchedule = new DateTime(val->lastSchedule);
+            return scheduleInfo;
+        }
+
+        unsafe void ScheduleInfoToNative(ControllerSettings.ScheduleInfo* s, ScheduleInfo val)
+        {
+            s->scheduleType = ScheduleTypeToNative(val.scheduleType);
+            ScheduleToNative(&s->schedule, val.schedule);
+            s->autoSchedule.assign(val.autoSchedule);
+            s->scheduleStart = val.scheduleStart.Ticks;
+            s->lastSchedule = val.lastSchedule.Ticks;
         }
         #endregion
 

@@ -15,6 +15,43 @@ namespace ControllerServiceInterop
         string tenantID;
         string ID;
 
+        /// <summary>
+        /// Reads the IDs from the module's one native general settings object.
+        /// </summary>
+        unsafe public GeneralSettings()
+        {
+            generalSettings = Interop.GetGeneralSettings();
+            tenantID = new string(generalSettings->tenantID.c_str());
+            ID = new string(generalSettings->ID.c_str());
+        }
+
+        public string GetTenantID()
+        {
+            return tenantID;
+        }
+
+        public void SetTenantID(string tenantID)
+        {
+            this.tenantID = tenantID;
+        }
+
+        public string GetID()
+        {
+            return ID;
+        }
+
+        public void SetID(string id)
+        {
+            ID = id;
+        }
+
+        unsafe void UpdateNativeSettings()
+        {
+            generalSettings->tenantID.assign(tenantID);
+            generalSettings->ID.assign(ID);
+            generalSettings->Save();
+        }
+
         #region Dispose
         /// <summary>
         /// Dispose writes pending values back to native settings instead of freeing them, on both

@@ -24,6 +24,15 @@ namespace ControllerServiceInterop
             proxyServerManager = Interop.CreateProxyServerManager(proxyServerSettingsImpl.GetNativeObject());
         }
 
+        unsafe void Cleanup()
+        {
+            if (proxyServerManager != null)
+            {
+                Interop.Destroy(proxyServerManager);
+                proxyServerManager = null;
+            }
+        }
+
         #region Dispose
         void DisposeManaged()
         {

@@ -18,21 +18,26 @@ namespace ControllerServiceInterop
         unsafe public Security()
         {
             security = Interop.CreateSecurity();
+            ModuleUninitializer.ModuleUninitializer._ModuleUninitializer.AddHandler(delegate { Cleanup(); });
         }
 
         #region Dispose
         /// <summary>
-        /// Frees the 4-byte native Security object. A second Dispose would free it again, since no
-        /// flag guards it.
+        /// Frees the 4-byte native Security object once: a second Dispose, or the process exit after
+        /// Dispose, finds it released.
         /// </summary>
         unsafe void DisposeManaged()
         {
-            Interop.delete(security, 4);
+            Cleanup();
         }
 
         unsafe void Cleanup()
         {
-            Interop.delete(security, 4);
+            if (security != null)
+            {
+                Interop.delete(security, 4);
+                security = null;
+            }
         }
 
         /// <summary>
