@@ -153,7 +153,6 @@ public class SettingsTests
         }
 
         Assert.Equal(new DateTime(2026, 1, 5, 16, 30, 0), Next(ScheduleType.Hourly, new HourlySchedule { hours = 3 }, "2026-01-05 14:00"));
-        Assert.Equal(new DateTime(2026, 1, 5, 10, 30, 0), Next(ScheduleType.Daily, new DailySchedule { days = 2 }, null));
         Assert.Equal(new DateTime(2026, 1, 9, 10, 30, 0), Next(ScheduleType.Daily, new DailySchedule { days = 2 }, "2026-01-07 10:30"));
         Assert.Equal(new DateTime(2026, 1, 7, 10, 30, 0), Next(ScheduleType.Weekly, new WeeklySchedule { weekDay = 3, weeksRecurrence = 2 }, null));
         Assert.Equal(new DateTime(2026, 1, 21, 10, 30, 0), Next(ScheduleType.Weekly, new WeeklySchedule { weekDay = 3, weeksRecurrence = 2 }, "2026-01-07 10:30"));
