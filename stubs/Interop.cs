@@ -47,6 +47,7 @@ public static unsafe class Interop
 
     public static wstring* ConstructString(wstring* s, string value)
     {
+        ArgumentNullException.ThrowIfNull(value);
         s->assign(value);
         return s;
     }

@@ -49,6 +49,15 @@ public class DiscoveryTests
         Assert.Equal(ControllerErrorCode.LogonFailure, answer.exception.ErrorCode);
         Assert.NotEqual(0, answer.exception.HResult);
     }
+
+    [Fact]
+    public void CredentialsThatFailToConvertAreNotFreedTwice()
+    {
+        var discovery = new ComputerDiscovery((devices, size, exception, detail) => { });
+        discovery.Discover(new DiscoveryInfo { user = "admin", password = "secret" });
+        Assert.Throws<ArgumentNullException>(() => discovery.Discover(new DiscoveryInfo { user = "admin" }));
+        discovery.Dispose();
+    }
 }
 
 public class DeploymentTests
@@ -94,6 +103,15 @@ public class DeploymentTests
         var (_, _, error, systemError) = Assert.Single(general);
         Assert.NotEqual(ControllerErrorCode.Success, error);
         Assert.NotEqual(0, systemError);
+    }
+
+    [Fact]
+    public void ComputerInfoThatFailsToConvertIsNotFreedTwice()
+    {
+        DeploymentComputer computer = Computer();
+        computer.Install(Target("localhost"));
+        Assert.Throws<ArgumentNullException>(() => computer.Install(new DeploymentComputerInfo { computerName = "localhost", user = "admin" }));
+        computer.Dispose();
     }
 }
 

@@ -193,7 +193,7 @@ namespace ControllerServiceInterop
 
         /// <summary>
         /// Tidy destroys the string contents before the 24-byte block is released. The fields are
-        /// not set to null afterwards.
+        /// set to null afterwards.
         /// </summary>
         unsafe void Cleanup()
         {
@@ -201,16 +201,19 @@ namespace ControllerServiceInterop
             {
                 Interop.Tidy(computerName, true, 0);
                 Interop.delete(computerName, 24);
+                computerName = null;
             }
             if (user != null)
             {
                 Interop.Tidy(user, true, 0);
                 Interop.delete(user, 24);
+                user = null;
             }
             if (password != null)
             {
                 Interop.Tidy(password, true, 0);
                 Interop.delete(password, 24);
+                password = null;
             }
         }
 

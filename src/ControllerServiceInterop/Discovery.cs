@@ -170,12 +170,14 @@ namespace ControllerServiceInterop
             {
                 Interop.Tidy(user, true, 0);
                 Interop.delete(user, 24);
+                user = null;
             }
 
             if (password != null)
             {
                 Interop.Tidy(password, true, 0);
                 Interop.delete(password, 24);
+                password = null;
             }
         }
 
