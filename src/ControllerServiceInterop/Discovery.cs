@@ -76,10 +76,10 @@ namespace ControllerServiceInterop
         /// The devices are converted before the error check, so partial results still reach the
         /// caller when errorCode is nonzero.
         /// </summary>
-        unsafe void OnLocalDiscoveryFinished(IntPtr response, int size, _ControllerErrorCode.Enum errorCode, int systemErrorCode, Discovery.DiscoveryResultDetail detail)
+        unsafe void OnLocalDiscoveryFinished(IntPtr devices, int size, _ControllerErrorCode.Enum errorCode, int systemErrorCode, Discovery.DiscoveryResultDetail detail)
         {
             DiscoveryException exception;
-            ComputerInfo[] foundDevices = FromNative((Discovery.ComputerInfo*)response.ToPointer(), size);
+            ComputerInfo[] foundDevices = FromNative((Discovery.ComputerInfo*)devices.ToPointer(), size);
             if (errorCode == 0)
             {
                 exception = null;
