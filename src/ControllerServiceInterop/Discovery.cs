@@ -88,7 +88,7 @@ namespace ControllerServiceInterop
             {
                 exception = new DiscoveryException((ControllerErrorCode)errorCode, systemErrorCode);
             }
-            onDiscoveryFinished(foundDevices, (int)size, exception, (ControllerServiceInterop.DiscoveryResultDetail)detail);
+            onDiscoveryFinished(foundDevices, size, exception, (ControllerServiceInterop.DiscoveryResultDetail)detail);
         }
 
         /// <summary>
