@@ -203,7 +203,7 @@ namespace ControllerServiceInterop
     {
         List<AgentVersion> GetAgentsVersions();
         void SetAgentVersion(AgentVersion agentVersion);
-        void RemoveAgentVersion(AgentVersion agentVersiont);
+        void RemoveAgentVersion(AgentVersion agentVersion);
         void Save();
         void Reload();
     }
