@@ -252,11 +252,8 @@ namespace ControllerServiceInterop
             CommSettings communicationSettings)
         {
             disposed = false;
-            ProxyServerSettingsImpl proxySettings;
-            CommSettingsImpl commSettings;
-
-            commSettings = (CommSettingsImpl)communicationSettings;
-            proxySettings = (ProxyServerSettingsImpl)proxyServerSettings;
+            CommSettingsImpl commSettings = (CommSettingsImpl)communicationSettings;
+            ProxyServerSettingsImpl proxySettings = (ProxyServerSettingsImpl)proxyServerSettings;
 
             // The native provider keeps the two native settings pointers, so both settings objects
             // must outlive this one.
